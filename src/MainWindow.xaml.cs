@@ -22,6 +22,10 @@ namespace VideoGameDiaries.Setup;
 public partial class MainWindow : Window
 {
     private const int EstimatedTotalSteps = 11;
+    // The build file embeds the payload zip under this name.
+    private const string PayloadResource = "payload.zip";
+    // The installer's guide-line cue, in the same column as its OK, NOTE and STOP cues.
+    private const string GuidePrefix = "    GUIDE ";
     private static readonly Brush DefaultBrush  = Freeze(224, 224,  224);
     private static readonly Brush OkBrush       = Freeze( 76, 217, 100);
     private static readonly Brush WarnBrush     = Freeze(232, 197,  74);
@@ -332,6 +336,33 @@ public partial class MainWindow : Window
         OutputBox.ScrollToEnd();
     }
 
+    /// <summary>
+    /// Ends the line at a '\n': colours its run, breaks the line and hands it to the step card.
+    /// </summary>
+    private void FinalizeLine()
+    {
+        var line = _output.Partial.ToString();
+        var run = _output.Pending ?? NewRun();
+        run.Text = line;
+        // The installer's own cue wins over the console's red.
+        run.Foreground = ColorForConvention(line) ?? (_output.SawRedAnsi ? ErrorBrush : DefaultBrush);
+        _paragraph.Inlines.Add(new LineBreak());
+        UpdateFriendlyStatus(line);
+        _output.Partial.Clear();
+        _output.Pending = null;
+        _output.SawRedAnsi = false;
+    }
+
+    /// <summary>
+    /// Adds the window's own message as a line of the technical details.
+    /// </summary>
+    private void AppendLine(string text, Brush brush)
+    {
+        _paragraph.Inlines.Add(new Run(text) { Foreground = brush });
+        _paragraph.Inlines.Add(new LineBreak());
+        ScrollToEnd();
+    }
+
     private Run NewRun()
     {
         var run = new Run { Foreground = DefaultBrush };
@@ -363,10 +394,11 @@ public partial class MainWindow : Window
                 UpdateFriendlyStatus(line[..stepMatch.Index]);
             }
 
-            // The pattern captures only digits, but a very long run of digits would make int.Parse
-            // overflow and throw.
-            var stepNumber = int.Parse(stepMatch.Groups[1].Value);
-            StepCountText.Text = $"STEP {stepNumber} OF ABOUT {EstimatedTotalSteps}";
+            // A run of digits too long for an int is a step past the estimate, not an exception
+            // that would end the pump.
+            var stepDigits = stepMatch.Groups[1].Value;
+            var stepNumber = int.TryParse(stepDigits, out var parsed) ? parsed : int.MaxValue;
+            StepCountText.Text = $"STEP {stepDigits} OF ABOUT {EstimatedTotalSteps}";
             StepHeadline.Text = stepMatch.Groups[2].Value.Trim();
             StepSubStatus.Text = "";
             // The step number is spread across the estimate, so step 3 of 11 gives about 27.3. A
