@@ -5,11 +5,11 @@ namespace VideoGameDiaries.Setup.Tests;
 
 public class AnsiParserTests
 {
-    // One character at a time, as AppendChunk feeds it, across several chunks to one parser.
-    private static string Feed(AnsiParser parser, params string[] chunks)
+    // One chunk, one character at a time, as AppendChunk feeds it.
+    private static string Feed(AnsiParser parser, string chunk)
     {
         var text = new StringBuilder();
-        foreach (var c in string.Concat(chunks))
+        foreach (var c in chunk)
         {
             if (parser.Feed(c) is char kept)
             {
