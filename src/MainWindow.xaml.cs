@@ -199,6 +199,8 @@ public partial class MainWindow : Window
         // open.
         _session.Dispose();
         await pump;
+        // Both timers stop, so a last line with no newline cannot reopen the prompt after exit.
+        _idleTimer.Stop();
         _stuckTimer.Stop();
         SetAwaitingInput(false);
 
