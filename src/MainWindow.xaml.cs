@@ -87,7 +87,7 @@ public partial class MainWindow : Window
 
     private async Task RunSetupAsync()
     {
-        AppendBanner();
+        ShowBanner();
 
         var payload = typeof(MainWindow).Assembly
             .GetManifestResourceStream(PayloadResource);
@@ -601,7 +601,7 @@ public partial class MainWindow : Window
         return cleaned;
     }
 
-    private void AppendBanner()
+    private void ShowBanner()
     {
         ReassuranceText.Text =
             "You may have seen a blue \"Windows protected your PC\" box before this opened — "
