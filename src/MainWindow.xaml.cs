@@ -348,7 +348,8 @@ public partial class MainWindow : Window
         run.Text = line;
         // The installer's own cue wins over the console's red.
         run.Foreground = ColorForConvention(line) ?? (_output.SawRedAnsi ? ErrorBrush : DefaultBrush);
-        _paragraph.Inlines.Add(new LineBreak());
+        // The break follows the line's own run, so a window message added mid-line stays below it.
+        _paragraph.Inlines.InsertAfter(run, new LineBreak());
         UpdateFriendlyStatus(line);
         _output.Partial.Clear();
         _output.Pending = null;
